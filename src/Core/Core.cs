@@ -154,7 +154,7 @@ namespace RatownikDanych.Core {
                 // Existing is checked before Source, so an existing file never reads as deleted or
                 // found by signature.
                 if (Existing) return L.S("istniejący plik", "existing file");
-                return Source == ItemSource.DirectoryEntry ? L.S("wpis katalogu (skasowany)", "directory entry (deleted)") : L.S("sygnatura", "signature");
+                return Source == ItemSource.Directory ? L.S("wpis katalogu (skasowany)", "directory entry (deleted)") : L.S("sygnatura", "signature");
             }
         }
         public string StatusText {
@@ -178,7 +178,7 @@ namespace RatownikDanych.Core {
                 // non-empty, e.g. ".jpg · Photo · deleted, name from directory".
                 string s = Ext + " · " + L.Cat(Category);
                 if (!string.IsNullOrEmpty(Camera)) s += " · " + Camera;
-                s += " · " + (Existing ? L.S("istniejący plik", "existing file") : (Source == ItemSource.DirectoryEntry ? L.S("skasowany, nazwa z katalogu", "deleted, name from directory") : L.S("znaleziony po sygnaturze", "found by signature")));
+                s += " · " + (Existing ? L.S("istniejący plik", "existing file") : (Source == ItemSource.Directory ? L.S("skasowany, nazwa z katalogu", "deleted, name from directory") : L.S("znaleziony po sygnaturze", "found by signature")));
                 if (!string.IsNullOrEmpty(Folder)) s += " · " + Folder;
                 return s;
             }
