@@ -44,7 +44,11 @@ public static class License
     /// Applied to both Timeout and ReadWriteTimeout of each request made by Post.
     /// </summary>
     private const int TimeoutMs = 15000;
-    private static string ApiBase = "https://api.polar.sh";
+    /// <summary>
+    /// The environment variable LIFEBOAT_LICENSE_API points the requests at another server, such
+    /// as the stand-in on this machine; without it the address below is used.
+    /// </summary>
+    private static string ApiBase = Environment.GetEnvironmentVariable("LIFEBOAT_LICENSE_API") ?? "https://api.polar.sh";
     private static string RegPath = @"Software\Solbetro\Lifeboat";
 
     // stan (chroniony zamkiem Sync); dostep przez Load()/Save()
