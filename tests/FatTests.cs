@@ -123,5 +123,41 @@ namespace RatownikDanych.Tests
             Assert.True(it.WasDeleted);
             Assert.Equal(lost, Recover(engine, it, dir));
         }
+    
+        [Fact]
+        public void SignatureScanFindsAPngInAnMbrPartitionAfterReformatting()
+        {
+            string dir = Images.TempDir(), img = Path.Combine(dir, "mbr.img");
+            using (var f = File.Create(img)) f.SetLength(150L << 20);
+            string fmt = "-F 32 -S 512 -s 2 --offset 2048 \"" + img + "\" 140000";
+            Images.Run("mkfs.fat", fmt);
+            var png = new byte[8 + 25 + 6012 + 12];
+            new byte[] { 0x89, 0x50, 0x4E, 0x47, 0x0D, 0x0A, 0x1A, 0x0A, 0, 0, 0, 13, (byte)'I', (byte)'H', (byte)'D', (byte)'R' }.CopyTo(png, 0);
+            new byte[] { 0, 0, 0x17, 0x70, (byte)'I', (byte)'D', (byte)'A', (byte)'T' }.CopyTo(png, 33);
+            Images.Text(6000, 4).CopyTo(png, 41);
+            new byte[] { 0, 0, 0, 0, (byte)'I', (byte)'E', (byte)'N', (byte)'D' }.CopyTo(png, 6045);
+            Images.Copy(img + "@@1M", dir, "/IMG_0001.PNG", png, When);
+            Images.Copy(img + "@@1M", dir, "/notes.txt", Images.Text(20000, 5), When);
+            Images.Run("mkfs.fat", fmt);
+            // one MBR entry, FAT32 LBA (0x0C), from sector 2048
+            using (var f = File.OpenWrite(img))
+            {
+                var mbr = new byte[512];
+                mbr[446 + 4] = 0x0C;
+                BitConverter.GetBytes(2048).CopyTo(mbr, 446 + 8);
+                BitConverter.GetBytes(280000).CopyTo(mbr, 446 + 12);
+                mbr[510] = 0x55; mbr[511] = 0xAA;
+                f.Write(mbr, 0, 512);
+            }
+
+            Engine engine = Scan(img, false);
+            Assert.Equal(1L << 20, engine.VolumesFound.Single().Start);
+            FoundItem it = engine.Items.Single();
+            Assert.Equal(ItemSource.Signature, it.Source);
+            Assert.Equal("PNG", it.Ext);
+            Assert.Equal(png.Length, it.Size);
+            Assert.Equal(ItemStatus.Complete, it.Status);
+            Assert.Equal(png, Recover(engine, it, dir));
+        }
     }
 }
