@@ -173,8 +173,7 @@ namespace RatownikDanych.Core
 
         /// <summary>
         /// Joins the long-name parts stored before the short entry, nearest first. Their checksum
-        /// must fit the short name; for a deleted entry, whose first byte is lost, some first byte
-        /// must make it fit.
+        /// must fit the short name.
         /// </summary>
         static string LongName(byte[] b, int bo)
         {
@@ -186,21 +185,19 @@ namespace RatownikDanych.Core
                 if (sum >= 0 && b[o + 13] != sum) return null;
                 sum = b[o + 13];
                 if (b[bo] != 0xE5 && (b[o] & 0x1F) != (bo - o) / 32) return null;
-                last = b[bo] != 0xE5 ? (b[o] & 0x40) != 0 : false;
+                last = b[bo] != 0xE5 && (b[o] & 0x40) != 0;
                 sb.Append(Encoding.Unicode.GetString(b, o + 1, 10)).Append(Encoding.Unicode.GetString(b, o + 14, 12)).Append(Encoding.Unicode.GetString(b, o + 28, 4));
             }
             if (sum < 0) return null;
-            bool fits = false;
-            for (int f = b[bo] == 0xE5 ? 0 : b[bo]; f <= (b[bo] == 0xE5 ? 255 : b[bo]) && !fits; f++)
-            {
-                int c = f;
-                for (int i = 1; i < 11; i++) c = (((c & 1) << 7) + (c >> 1) + b[bo + i]) & 0xFF;
-                fits = c == sum;
-            }
-            if (!fits) return null;
             string s = sb.ToString();
             int end = s.IndexOf('\0');
-            return end >= 0 ? s.Substring(0, end) : s;
+            if (end >= 0) s = s.Substring(0, end);
+            if (s.Length == 0) return null;
+            // A deleted entry lost its first byte; a generated short name begins with the long
+            // name's first character upper-cased, or '_' for one outside ASCII.
+            int c = b[bo] != 0xE5 ? b[bo] : s[0] > 0x7F ? '_' : char.ToUpperInvariant(s[0]);
+            for (int i = 1; i < 11; i++) c = (((c & 1) << 7) + (c >> 1) + b[bo + i]) & 0xFF;
+            return c == sum ? s : null;
         }
 
         /// <summary>
