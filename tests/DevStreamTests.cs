@@ -44,5 +44,24 @@ namespace RatownikDanych.Tests
             Assert.Equal(data, File.ReadAllBytes(img));
             Assert.Equal(0, DevStream.BadBlocks);
         }
+
+        [Fact]
+        public void UnreadableBlocksReadAsZerosAndAreCounted()
+        {
+            // The first pages of a process's address space are never mapped, so reading them
+            // through /proc/self/mem fails the way a damaged sector does.
+            DevStream.BadBlocks = 0;
+            using (Stream s = DevStream.Open("/proc/self/mem", 1 << 20))
+            {
+                var b = new byte[8192];
+                for (int i = 0; i < b.Length; i++) b[i] = 0xAA;
+                s.Position = 100;
+                Assert.Equal(8192, s.Read(b, 0, 8192));
+                Assert.All(b, x => Assert.Equal(0, x));
+                Assert.Equal(8292, s.Position);
+            }
+            Assert.Equal(3, DevStream.BadBlocks);
+            DevStream.BadBlocks = 0;
+        }
     }
 }
