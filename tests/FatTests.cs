@@ -137,6 +137,12 @@ namespace RatownikDanych.Tests
             Images.Text(6000, 4).CopyTo(png, 41);
             new byte[] { 0, 0, 0, 0, (byte)'I', (byte)'E', (byte)'N', (byte)'D' }.CopyTo(png, 6045);
             Images.Copy(img + "@@1M", dir, "/IMG_0001.PNG", png, When);
+            // a movie whose mdat box gives its size in the 64-bit form
+            var mp4 = new byte[24 + 16 + 3000];
+            new byte[] { 0, 0, 0, 24, (byte)'f', (byte)'t', (byte)'y', (byte)'p', (byte)'i', (byte)'s', (byte)'o', (byte)'m' }.CopyTo(mp4, 0);
+            new byte[] { 0, 0, 0, 1, (byte)'m', (byte)'d', (byte)'a', (byte)'t', 0, 0, 0, 0, 0, 0, 0x0B, 0xC8 }.CopyTo(mp4, 24);
+            Images.Text(3000, 6).CopyTo(mp4, 40);
+            Images.Copy(img + "@@1M", dir, "/MOV_0001.MP4", mp4, When);
             Images.Copy(img + "@@1M", dir, "/notes.txt", Images.Text(20000, 5), When);
             Images.Run("mkfs.fat", fmt);
             // one MBR entry, FAT32 LBA (0x0C), from sector 2048
@@ -152,12 +158,13 @@ namespace RatownikDanych.Tests
 
             Engine engine = Scan(img, false);
             Assert.Equal(1L << 20, engine.VolumesFound.Single().Start);
-            FoundItem it = engine.Items.Single();
+            Assert.Equal(2, engine.Items.Count);
+            FoundItem it = engine.Items.Single(i => i.Ext == "PNG");
             Assert.Equal(ItemSource.Signature, it.Source);
-            Assert.Equal("PNG", it.Ext);
             Assert.Equal(png.Length, it.Size);
             Assert.Equal(ItemStatus.Complete, it.Status);
             Assert.Equal(png, Recover(engine, it, dir));
+            Assert.Equal(mp4, Recover(engine, engine.Items.Single(i => i.Ext == "MP4"), dir));
         }
     }
 }

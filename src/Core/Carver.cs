@@ -334,7 +334,7 @@ namespace RatownikDanych.Core
                 if (!ok) break; // invalid box type - stop here
                 // Size 1 means a 64-bit size follows in bytes 8..15, big-endian; the bytes are
                 // reversed into little-endian order for BitConverter.
-                if (size == 1) { size = (long)((ulong)BitConverter.ToUInt32(new[] { h[15], h[14], h[13], h[12] }, 0) << 32 | BitConverter.ToUInt32(new[] { h[11], h[10], h[9], h[8] }, 0)); } // 64-bit
+                if (size == 1) { size = (long)((ulong)BitConverter.ToUInt32(new[] { h[11], h[10], h[9], h[8] }, 0) << 32 | BitConverter.ToUInt32(new[] { h[15], h[14], h[13], h[12] }, 0)); } // 64-bit
                 // Size 0 means the box runs to the end of the file, so the whole cap is taken.
                 if (size == 0) return cap; // "to end of file"
                 // A size under 8 cannot hold its own header.
@@ -501,7 +501,7 @@ namespace RatownikDanych.Core
             // Too short for the 19-character EXIF form; any characters after the 19th are ignored.
             if (string.IsNullOrEmpty(d) || d.Length < 19) return null;
             // EXIF format: "YYYY:MM:DD HH:MM:SS"
-            if (DateTime.TryParseExact(d.Substring(0, 19), "yyyy:MM:dd HH:mm:ss", null, System.Globalization.DateTimeStyles.None, out var r))
+            if (DateTime.TryParseExact(d.Substring(0, 19), "yyyy:MM:dd HH:mm:ss", System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.None, out var r))
                 return r;
             return null;
         }
