@@ -95,6 +95,10 @@ namespace RatownikDanych.Tests
                 Assert.Equal(1L << 20, v.Start);
                 Assert.Equal(140000L * 1024, v.Length);
             }
+            // a damaged header with a zero entry size gives no partitions
+            using (var f = File.OpenWrite(img)) { f.Position = 512 + 84; f.Write(new byte[4], 0, 4); }
+            using (Stream s = DevStream.Open(img, 150L << 20))
+                Assert.Empty(Volumes.Detect(s, s.Length));
         }
     }
 }

@@ -85,14 +85,16 @@ namespace RatownikDanych.Core
             if (gpt)
             {
                 // The GPT header sits in sector 1 and gives the entry array's sector (72), entry
-                // count (80) and entry size (84); at most 16 KiB of entries are read.
+                // count (80) and entry size (84); at most 16 KiB of entries are read. An entry size
+                // under the 128 bytes that GPT requires marks a damaged header, whose entries are
+                // not read.
                 byte[] hdr = ReadAt(s, 512, 512);
                 if (hdr != null && System.Text.Encoding.ASCII.GetString(hdr, 0, 8) == "EFI PART")
                 {
                     long arr = BitConverter.ToInt64(hdr, 72);
                     int n = BitConverter.ToInt32(hdr, 80), es = BitConverter.ToInt32(hdr, 84);
                     byte[] p = ReadAt(s, arr * 512, Math.Min(n * es, 16384));
-                    if (p != null)
+                    if (p != null && es >= 128)
                         for (int i = 0; i + es <= p.Length; i += es)
                         {
                             // Each entry holds first and last sectors at 32 and 40, both
