@@ -46,6 +46,25 @@ namespace RatownikDanych.Tests
             Assert.Equal(small, File.ReadAllBytes(paths["notatka.txt"]));
         }
 
+        [Fact]
+        public void RecordsOfAVolumeWith4096ByteSectorsAreRestoredEvery512Bytes()
+        {
+            string dir = Images.TempDir(), img = Path.Combine(dir, "ntfs4k.img"), local = Path.Combine(dir, "lista.txt");
+            using (var f = File.Create(img)) f.SetLength(40L << 20);
+            Images.Run("mkntfs", "-F -f -q -s 4096 \"" + img + "\"");
+            byte[] text = Images.Text(2000, 8);
+            File.WriteAllBytes(local, text);
+            Images.Run("ntfscp", "-f \"" + img + "\" \"" + local + "\" lista.txt");
+
+            var engine = new Engine(img, 40L << 20);
+            engine.Run(new ScanOptions { IncludeExisting = true });
+            FoundItem it = engine.Items.Single(i => i.Name == "lista.txt");
+            Assert.NotNull(it.Resident);
+            string path = null;
+            engine.Recover(new[] { it }, Path.Combine(dir, "out"), (i, n, nm) => { }, (i, p) => path = p);
+            Assert.Equal(text, File.ReadAllBytes(path));
+        }
+
         static bool Find(byte[] a, int at, int len, byte[] what)
         {
             for (int i = at; i + what.Length <= at + len; i++)

@@ -439,9 +439,9 @@ namespace RatownikDanych.Core
             ushort seq = BitConverter.ToUInt16(r, p + usaOff);
             for (int i = 1; i < usaCount; i++)
             {
-                // Each sector's last two bytes must hold the check value: with 512-byte sectors
-                // and 1024-byte records these sit at p + 510 and p + 1022.
-                int at = p + i * bps - 2;
+                // The last two bytes of each 512-byte stride must hold the check value, whatever
+                // the sector size: with 1024-byte records these sit at p + 510 and p + 1022.
+                int at = p + i * 512 - 2;
                 if (at + 2 > p + rec) break;
                 if (BitConverter.ToUInt16(r, at) != seq) return false; // uszkodzony rekord
                 // Restores the original bytes saved in the array; the buffer is changed in place,
