@@ -555,7 +555,6 @@ namespace RatownikDanych
             // For the system disk, the scan goes on only after an explicit Yes.
             if (source.IsSystem && MessageBox.Show(L.S("To jest dysk systemowy Windows. Skanowanie jest możliwe, ale system ciągle na nim zapisuje, więc skasowane pliki szybko są nadpisywane.\n\nKontynuować?", "This is the Windows system disk. Scanning is possible, but Windows keeps writing to it, so deleted files are quickly overwritten.\n\nContinue?"), "Lifeboat", MessageBoxButton.YesNo, MessageBoxImage.Question) != MessageBoxResult.Yes)
                 return;
-            ProtectSource(source);
 
             var opt = new ScanOptions
             {
@@ -573,6 +572,7 @@ namespace RatownikDanych
                 MessageBox.Show(L.S("Zaznacz przynajmniej jedną metodę szukania.", "Select at least one search method."), "Lifeboat");
                 return;
             }
+            ProtectSource(source);
 
             // Stops any thumbnail pass from the previous scan before its items are cleared.
             thumbsStop = true;

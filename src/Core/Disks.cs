@@ -100,14 +100,16 @@ namespace RatownikDanych.Core
             // — only stop on a genuinely missing device past index 8
             for (int n = 0; n < 32; n++)
             {
-                DiskInfo di = null; bool exists = true;
+                DiskInfo di = null, probed = null; bool exists = true;
                 // A copy of n, so the delegate captures this iteration's value rather than the
                 // shared loop variable.
                 int idx = n;
-                bool done = WithTimeout(delegate { di = Probe(idx, out exists); }, 8000);
+                // The worker writes only probed, so one abandoned after the timeout cannot change di.
+                bool done = WithTimeout(delegate { probed = Probe(idx, out exists); }, 8000);
                 // A drive that hangs past 8 s is still listed, as a placeholder with Responding
                 // false and no size.
-                if (!done) di = new DiskInfo { DevicePath = @"\\.\PhysicalDrive" + n,
+                if (done) di = probed;
+                else di = new DiskInfo { DevicePath = @"\\.\PhysicalDrive" + n,
                     Index = n, Model = "Dysk " + n, Interface = "?", Responding = false };
                 // A null result is skipped, and a device reported as missing ends the scan only
                 // above index 8, so gaps among the first nine numbers are tolerated: a missing

@@ -377,6 +377,10 @@ namespace RatownikDanych.Core {
             // Sorted by start for the BinarySearch in step 3.
             existing.Sort((a, b) => a[0].CompareTo(b[0]));
             var exStart = existing.Select(e => e[0]).ToList();
+            // The furthest end among the ranges up to each index, so a long range still covers
+            // offsets past a shorter one that starts after it.
+            var exEnd = new List<long>();
+            foreach (var e in existing) exEnd.Add(Math.Max(e[1], exEnd.Count > 0 ? exEnd[exEnd.Count - 1] : 0));
 
             // 3) reszta sygnatur – tylko te, których nie ma w tablicy plików
             long coveredTo = -1;
@@ -388,8 +392,8 @@ namespace RatownikDanych.Core {
 
                 int ei = exStart.BinarySearch(h.Offset);
                 if (ei < 0) ei = ~ei - 1;
-                // Only the range with the greatest start not above the offset is tested.
-                if (ei >= 0 && h.Offset < existing[ei][1] && h.Offset >= existing[ei][0]) continue; // wewnątrz istniejącego
+                // Every range starting at or before the offset is tested through its furthest end.
+                if (ei >= 0 && h.Offset < exEnd[ei] && h.Offset >= existing[ei][0]) continue; // wewnątrz istniejącego
                 if (ntfsVols.Any(nv => nv.IsAllocated(h.Offset))) continue;
 
                 var vol = VolumeAt(h.Offset);

@@ -105,19 +105,24 @@ namespace RatownikDanych.Core
             long recCount = 0, done = 0;
             int damaged = 0;
             var buf = new byte[1024 * 1024 * 4];
+            // Bytes of a record split between two fragments, passed over at the next one's start.
+            long carry = 0;
             foreach (var rn in mftRuns)
             {
                 // A sparse run has no data on disk, but its slots still advance recCount so record
                 // numbers keep matching positions in the table.
                 if (rn[1] < 0) { recCount += rn[0] * cs / rec; continue; }
-                long pos = v.Start + rn[1] * cs, left = rn[0] * cs;
+                long pos = v.Start + rn[1] * cs + carry, left = rn[0] * cs - carry;
+                carry = 0;
                 while (left > 0 && recCount * rec < mftSize)
                 {
                     if (cancelled()) return list;
                     // Rounding down to whole records keeps every record inside one buffer; with a
-                    // 4 MiB buffer and 1024-byte records no rounding is needed.
+                    // 4 MiB buffer and 1024-byte records no rounding is needed. A record that
+                    // runs on into the next fragment is counted and skipped.
                     int chunk = (int)Math.Min(buf.Length, left);
                     chunk -= (int)(chunk % rec);
+                    if (chunk == 0) { carry = rec - left; recCount++; break; }
                     s.Position = pos;
                     int got = 0;
                     // Stream.Read may return fewer bytes than asked, so it is repeated until the
