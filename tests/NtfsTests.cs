@@ -44,6 +44,9 @@ namespace RatownikDanych.Tests
             engine.Recover(new[] { b, s }, outDir, (i, n, nm) => { }, (it, p) => paths[it.Name] = p);
             Assert.Equal(big, File.ReadAllBytes(paths["Raport roczny.txt"]));
             Assert.Equal(small, File.ReadAllBytes(paths["notatka.txt"]));
+            // A cancel while the runs are copied reports the cut-short file as an error.
+            engine.Recover(new[] { b }, outDir, (i, n, nm) => engine.Cancel(), (it, p) => paths[it.Name] = p);
+            Assert.StartsWith("!", paths["Raport roczny.txt"]);
         }
 
         [Fact]

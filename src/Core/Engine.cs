@@ -539,7 +539,8 @@ namespace RatownikDanych.Core {
                                     long rl = Math.Min(rn[0] * cs, left);
                                     long at = rn[1] < 0 ? -1 : it.Volume.Start + rn[1] * cs;
                                     while (rl > 0) {
-                                        if (cancel) break;
+                                        // A cancel ends the file as an error, as it is cut short.
+                                        if (cancel) throw new OperationCanceledException(L.S("Odzyskiwanie przerwane.", "Recovery cancelled."));
                                         int rr = (int)Math.Min(buf.Length, rl);
                                         int got;
                                         // Sparse holes become zeros. An unreadable tail is
