@@ -532,14 +532,14 @@ namespace RatownikDanych.Core
                 Func<byte[], int, uint> U32 = (b, o) => le ? BitConverter.ToUInt32(b, o) : (uint)b[o] << 24 | (uint)b[o + 1] << 16 | (uint)b[o + 2] << 8 | b[o + 3];
                 // IFD offsets are relative to baseOff and are processed breadth-first in the order
                 // they were found.
-                var seen = new Queue<long>();
-                seen.Enqueue(U32(h, 4));
+                var pending = new Queue<long>();
+                pending.Enqueue(U32(h, 4));
                 // visited prevents cycles of IFD pointers, and the cap of 60 bounds the total
                 // work.
                 var visited = new HashSet<long>();
-                while (seen.Count > 0 && r.Ifds < 60)
+                while (pending.Count > 0 && r.Ifds < 60)
                 {
-                    long ifd = seen.Dequeue();
+                    long ifd = pending.Dequeue();
                     // Offsets of zero, offsets at or beyond the limit, and offsets already seen
                     // are dropped.
                     if (ifd <= 0 || ifd >= limit || visited.Contains(ifd)) continue;
@@ -596,7 +596,7 @@ namespace RatownikDanych.Core
                         // SubIFD and EXIF IFD offsets join the queue, so the raw image IFDs and
                         // the EXIF date are reached.
                         if (tag == 330 || tag == 34665) // SubIFDs / ExifIFD
-                            foreach (var x in ReadLongs(fs, baseOff, ent, e, type, c, v, U16, U32)) seen.Enqueue(x);
+                            foreach (var x in ReadLongs(fs, baseOff, ent, e, type, c, v, U16, U32)) pending.Enqueue(x);
                         // Strip or tile offsets and byte counts are collected per IFD and paired
                         // up after the entry loop.
                         if (tag == 273 || tag == 324) offs = ReadLongs(fs, baseOff, ent, e, type, c, v, U16, U32);
@@ -619,7 +619,7 @@ namespace RatownikDanych.Core
                         }
                     // The next-IFD pointer follows the last entry.
                     long nextIfd = U32(ent, n * 12); // next-IFD pointer
-                    if (nextIfd > 0) seen.Enqueue(nextIfd);
+                    if (nextIfd > 0) pending.Enqueue(nextIfd);
                 }
             }
             catch { }
@@ -656,14 +656,14 @@ namespace RatownikDanych.Core
                 bool le = h[0] == 0x49;
                 Func<byte[], int, uint> U16 = (b, o) => le ? (uint)BitConverter.ToUInt16(b, o) : (uint)b[o] << 8 | b[o + 1];
                 Func<byte[], int, uint> U32 = (b, o) => le ? BitConverter.ToUInt32(b, o) : (uint)b[o] << 24 | (uint)b[o + 1] << 16 | (uint)b[o + 2] << 8 | b[o + 3];
-                var seen = new Queue<long>();
-                seen.Enqueue(U32(h, 4));
+                var pending = new Queue<long>();
+                pending.Enqueue(U32(h, 4));
                 // There is no visited set here; the limit of 20 dequeues alone bounds cycles.
                 int visited = 0;
                 long pickOff = 0, pickLen = 0;
-                while (seen.Count > 0 && visited++ < 20)
+                while (pending.Count > 0 && visited++ < 20)
                 {
-                    long ifd = seen.Dequeue();
+                    long ifd = pending.Dequeue();
                     // IFDs must lie inside the measured length of the file.
                     if (ifd <= 0 || ifd >= len) continue;
                     byte[] cnt = Volumes.ReadAt(s, off + ifd, 2);
@@ -682,7 +682,7 @@ namespace RatownikDanych.Core
                         if (tag == 513) jOff = v;            // JPEGInterchangeFormat = offset
                         else if (tag == 514) jLen = v;       // JPEGInterchangeFormatLength = bytes
                         else if (tag == 259) comp = type == 3 ? U16(ent, e + 8) : v;
-                        else if (tag == 330) { foreach (var x in ReadLongs(s, off, ent, e, type, cnt2, v, U16, U32)) seen.Enqueue(x); }
+                        else if (tag == 330) { foreach (var x in ReadLongs(s, off, ent, e, type, cnt2, v, U16, U32)) pending.Enqueue(x); }
                         else if (tag == 273) sOff = ReadLongs(s, off, ent, e, type, cnt2, v, U16, U32);
                         else if (tag == 279) sLen = ReadLongs(s, off, ent, e, type, cnt2, v, U16, U32);
                     }
@@ -694,7 +694,7 @@ namespace RatownikDanych.Core
                     if (comp == 6 && sOff != null && sLen != null && sOff.Count == 1 && sLen[0] > pickLen && sOff[0] + sLen[0] <= len)
                     { pickOff = sOff[0]; pickLen = sLen[0]; }
                     long nextIfd = U32(ent, n * 12);
-                    if (nextIfd > 0) seen.Enqueue(nextIfd);
+                    if (nextIfd > 0) pending.Enqueue(nextIfd);
                 }
                 // Previews of 40 MB or more are not read.
                 if (pickLen > 0 && pickLen < (40L << 20))

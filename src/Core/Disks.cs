@@ -64,17 +64,17 @@ namespace RatownikDanych.Core
             uint mask = GetLogicalDrives();
             for (int i = 0; i < 26; i++)
             {
-                // Bit i of the mask is drive letter 'A'+i, so for example bit 2 gives L = "C".
+                // Bit i of the mask is drive letter 'A'+i, so for example bit 2 gives letter "C".
                 if ((mask & (1 << i)) == 0) continue;
-                string L = ((char)('A' + i)).ToString();
-                uint type = GetDriveType(L + ":\\");
+                string letter = ((char)('A' + i)).ToString();
+                uint type = GetDriveType(letter + ":\\");
                 if (type != 2 && type != 3) continue;   // fixed & removable only
 
                 int disk = -1;
                 string fs = "";
                 // resolving extents and querying a volume can hang on dirty/failing
                 // volumes — bound every call, and skip the volume if it doesn't answer
-                if (!WithTimeout(() => disk = DiskOfVolume(L), 4000)) continue;
+                if (!WithTimeout(() => disk = DiskOfVolume(letter), 4000)) continue;
                 // -1 comes from a volume that could not be opened or did not report its extents.
                 if (disk < 0) continue;
                 // A timeout or failed query here is not fatal: the letter is still recorded, with
@@ -84,14 +84,14 @@ namespace RatownikDanych.Core
                     var name = new System.Text.StringBuilder(64);
                     var fsn = new System.Text.StringBuilder(32);
                     uint serial, maxc, fl;
-                    if (GetVolumeInformation(L + ":\\", name, 64, out serial, out maxc, out fl, fsn, 32))
+                    if (GetVolumeInformation(letter + ":\\", name, 64, out serial, out maxc, out fl, fsn, 32))
                         fs = fsn.ToString();
                 }, 3000);
                 if (!volumesByDisk.ContainsKey(disk)) volumesByDisk[disk] = new List<string[]>();
-                volumesByDisk[disk].Add(new[] { L + ":", fs });
+                volumesByDisk[disk].Add(new[] { letter + ":", fs });
                 // The system volume is the root of the system directory, e.g. C:\Windows\System32
                 // gives "C", and its disk is the one SetProtected later refuses.
-                if (String.Equals(L, Path.GetPathRoot(Environment.SystemDirectory).Substring(0, 1), StringComparison.OrdinalIgnoreCase))
+                if (String.Equals(letter, Path.GetPathRoot(Environment.SystemDirectory).Substring(0, 1), StringComparison.OrdinalIgnoreCase))
                     systemDisk = disk;
             }
 
@@ -250,7 +250,7 @@ namespace RatownikDanych.Core
                 using (var h = CreateFile(d.DevicePath, 0xC0000000u /*R+W*/, 3, IntPtr.Zero, 3, 0, IntPtr.Zero))
                 {
                     if (h.IsInvalid) { err = Marshal.GetLastWin32Error(); return; }
-                    int ret2;
+                    int ret;
                     // SET_DISK_ATTRIBUTES{Version,Persist,Attributes,AttributesMask}:
                     // set/clear OFFLINE+READ_ONLY, not persisted
                     byte[] m = new byte[40];
@@ -260,7 +260,7 @@ namespace RatownikDanych.Core
                     // writes 0 to clear them, and other attributes are left untouched.
                     BitConverter.GetBytes(on ? 3L : 0L).CopyTo(m, 8);
                     BitConverter.GetBytes(3L).CopyTo(m, 16);
-                    ok = DeviceIoControl(h, IOCTL_DISK_SET_DISK_ATTRIBUTES, m, 40, null, 0, out ret2, IntPtr.Zero);
+                    ok = DeviceIoControl(h, IOCTL_DISK_SET_DISK_ATTRIBUTES, m, 40, null, 0, out ret, IntPtr.Zero);
                     if (!ok) err = Marshal.GetLastWin32Error();
                 }
             }, 15000);

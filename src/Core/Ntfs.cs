@@ -24,11 +24,11 @@ namespace RatownikDanych.Core
         private readonly VolumeInfo v;
         /// <summary>
         /// bps is bytes per sector, cs the cluster size in bytes, mftLcn the MFT's first cluster,
-        /// rec the MFT record size in bytes and clusters the volume's cluster count; all stay zero
-        /// until Analyze reads the boot sector.
+        /// recSize the MFT record size in bytes and clusters the volume's cluster count; all stay
+        /// zero until Analyze reads the boot sector.
         /// </summary>
         private int bps;
-        private long cs, mftLcn, rec, clusters;
+        private long cs, mftLcn, recSize, clusters;
         /// <summary>
         /// One bit per cluster, least significant bit first, set when the cluster is in use; stays
         /// null when record 6 or its data cannot be read.
@@ -74,16 +74,17 @@ namespace RatownikDanych.Core
             sbyte recBytes = (sbyte)boot[64];
             // A negative byte means the record size is 2 to that power, so -10 gives 1024 bytes; a
             // positive one counts clusters per record.
-            rec = recBytes < 0 ? 1L << -recBytes : (long)recBytes * cs;
+            recSize = recBytes < 0 ? 1L << -recBytes : (long)recBytes * cs;
             // The boot sector holds the total sector count, so dividing by sectors per cluster
             // yields clusters.
             clusters = BitConverter.ToInt64(boot, 40) / perCluster;
-            // The 65536 cap also keeps the later (int)rec casts and per-record buffers in range.
-            if (bps < 512 || cs < 512 || rec < 512 || rec > 65536)
+            // The 65536 cap also keeps the later (int)recSize casts and per-record buffers in
+            // range.
+            if (bps < 512 || cs < 512 || recSize < 512 || recSize > 65536)
             { say(L.S("NTFS: nieprawidłowe parametry woluminu", "NTFS: invalid volume parameters")); return list; }
 
             // Rekord $MFT – najpierw trzeba poznać miejsca przechowywania całej tablicy MFT.
-            byte[] mftRec = Volumes.ReadAt(s, v.Start + mftLcn * cs, (int)rec);
+            byte[] mftRec = Volumes.ReadAt(s, v.Start + mftLcn * cs, (int)recSize);
             // Fixup must run before the runs are read, since the last two bytes of each sector
             // hold the check value instead of record data.
             if (mftRec == null || !Fixup(mftRec, 0))
@@ -96,12 +97,12 @@ namespace RatownikDanych.Core
             // Allocated clusters can exceed the attribute's real size, so the smaller value bounds
             // the scan.
             if (realSize > 0) mftSize = Math.Min(mftSize, realSize);
-            say(L.F("NTFS: tablica MFT {0} ({1} rekordów), {2} fragment(ów)", "NTFS: MFT {0} ({1} records), {2} fragment(s)", Format.Size(mftSize), mftSize / rec, mftRuns.Count));
+            say(L.F("NTFS: tablica MFT {0} ({1} rekordów), {2} fragment(ów)", "NTFS: MFT {0} ({1} records), {2} fragment(s)", Format.Size(mftSize), mftSize / recSize, mftRuns.Count));
 
             // recs maps record number to parsed record; ext collects (base record number, starting
             // VCN, runs) from extension records for merging after the scan.
             var recs = new Dictionary<long, Rec>();
-            var ext = new List<System.Tuple<long, long, List<long[]>>>();
+            var ext = new List<Tuple<long, long, List<long[]>>>();
             long recCount = 0, done = 0;
             int damaged = 0;
             var buf = new byte[1024 * 1024 * 4];
@@ -111,18 +112,18 @@ namespace RatownikDanych.Core
             {
                 // A sparse run has no data on disk, but its slots still advance recCount so record
                 // numbers keep matching positions in the table.
-                if (rn[1] < 0) { recCount += rn[0] * cs / rec; continue; }
+                if (rn[1] < 0) { recCount += rn[0] * cs / recSize; continue; }
                 long pos = v.Start + rn[1] * cs + carry, left = rn[0] * cs - carry;
                 carry = 0;
-                while (left > 0 && recCount * rec < mftSize)
+                while (left > 0 && recCount * recSize < mftSize)
                 {
                     if (cancelled()) return list;
                     // Rounding down to whole records keeps every record inside one buffer; with a
                     // 4 MiB buffer and 1024-byte records no rounding is needed. A record that
                     // runs on into the next fragment is counted and skipped.
                     int chunk = (int)Math.Min(buf.Length, left);
-                    chunk -= (int)(chunk % rec);
-                    if (chunk == 0) { carry = rec - left; recCount++; break; }
+                    chunk -= (int)(chunk % recSize);
+                    if (chunk == 0) { carry = recSize - left; recCount++; break; }
                     s.Position = pos;
                     int got = 0;
                     // Stream.Read may return fewer bytes than asked, so it is repeated until the
@@ -130,7 +131,7 @@ namespace RatownikDanych.Core
                     while (got < chunk) { int k = s.Read(buf, got, chunk - got); if (k <= 0) break; got += k; }
                     // recCount grows for every slot, including skipped ones, so it is the record
                     // number that parent references and base references point to.
-                    for (int p = 0; p + rec <= got && recCount * rec < mftSize; p += (int)rec, recCount++)
+                    for (int p = 0; p + recSize <= got && recCount * recSize < mftSize; p += (int)recSize, recCount++)
                     {
                         // Empty or wiped slots lack the signature and are passed over without
                         // counting as damaged.
@@ -157,7 +158,7 @@ namespace RatownikDanych.Core
                 foreach (var e in g.OrderBy(x => x.Item2))
                     if (e.Item2 >= have) { tgt.Runs.AddRange(e.Item3); have += e.Item3.Sum(r => r[0]); }
             }
-            if (damaged > 0) say((L.S("NTFS: uszkodzonych rekordów MFT: ", "NTFS: damaged MFT records: ") + damaged));
+            if (damaged > 0) say(L.S("NTFS: uszkodzonych rekordów MFT: ", "NTFS: damaged MFT records: ") + damaged);
 
             // Mapa zajętości – żeby oszacować, ile danych ze skasowanych plików przetrwało
             Rec bm;
@@ -176,11 +177,11 @@ namespace RatownikDanych.Core
                     while (todo > 0)
                     {
                         int c = (int)Math.Min(todo, 16 * 1024 * 1024);
-                        byte[] b2 = p < 0 ? new byte[c] : Volumes.ReadAt(s, p, c);
+                        byte[] data = p < 0 ? new byte[c] : Volumes.ReadAt(s, p, c);
                         // Any failed read discards the whole bitmap so that no estimate rests on
                         // partial data.
-                        if (b2 == null) { ms = null; break; }
-                        ms.Write(b2, 0, c);
+                        if (data == null) { ms = null; break; }
+                        ms.Write(data, 0, c);
                         todo -= c; if (p >= 0) p += c;
                     }
                 }
@@ -189,12 +190,11 @@ namespace RatownikDanych.Core
             if (bitmap == null) say(L.S("NTFS: mapa zajętości nieczytelna – stan skasowanych plików nie zostanie oceniony", "NTFS: allocation bitmap unreadable – the state of deleted files will not be assessed"));
 
             var cache = new Dictionary<long, string>();
-            Func<long, string> folder = null;
             // Builds a folder path by following parent references up to 64 levels, stopping at
             // record 5, the root, or at a self-parent or unknown parent; a missing or nameless
             // ancestor adds the localized no-folder marker. Parts are reversed, joined with
             // backslashes and cached under the starting record number.
-            folder = no =>
+            Func<long, string> folder = no =>
             {
                 string f;
                 if (cache.TryGetValue(no, out f)) return f;
@@ -205,7 +205,7 @@ namespace RatownikDanych.Core
                     if (cur == 5) break; // korzeń systemu
                     Rec r2;
                     if (!recs.TryGetValue(cur, out r2) || r2.Name == null) { parts.Add(L.S("_bez_folderu", "_no_folder")); break; }
-                    parts.Add(r2.InUse ? (r2.Name + "") : (r2.Name));
+                    parts.Add(r2.Name);
                     if (r2.Parent == cur || r2.Parent < 0) break;
                     cur = r2.Parent;
                 }
@@ -314,25 +314,25 @@ namespace RatownikDanych.Core
         /// Reads one fixed-up record at offset p; extension records only add their data runs to
         /// ext, while base records are walked attribute by attribute into a Rec stored under no.
         /// </summary>
-        private void ParseRecord(byte[] b, int p, long no, Dictionary<long, Rec> recs, List<System.Tuple<long, long, List<long[]>>> ext)
+        private void ParseRecord(byte[] b, int p, long no, Dictionary<long, Rec> recs, List<Tuple<long, long, List<long[]>>> ext)
         {
             int flags = BitConverter.ToUInt16(b, p + 22);
             // Only the low 48 bits of an NTFS file reference are the record number; the upper 16
             // hold a sequence number.
-            long base_ = BitConverter.ToInt64(b, p + 32) & 0xFFFFFFFFFFFFL;
+            long baseRecord = BitConverter.ToInt64(b, p + 32) & 0xFFFFFFFFFFFFL;
             // A nonzero base reference marks an extension record, which carries no name or flags
             // of its own.
-            if (base_ != 0)
+            if (baseRecord != 0)
             {
                 long rs, vcn;
                 var r = DataRunsV(b, p, out rs, out vcn);
-                if (r.Count > 0) ext.Add(System.Tuple.Create(base_, vcn, r));
+                if (r.Count > 0) ext.Add(Tuple.Create(baseRecord, vcn, r));
                 return;
             }
             // Header flag bit 0 means the record is in use, bit 1 that it is a directory.
             var rec = new Rec { No = no, InUse = (flags & 1) != 0, Dir = (flags & 2) != 0 };
             int attrOff = p + BitConverter.ToUInt16(b, p + 20);
-            int end = p + (int)this.rec;
+            int end = p + (int)recSize;
             bool gotData = false;
             // Stops at the end marker or at any length that is too short or runs past the record,
             // so a corrupt attribute cannot move the walk outside it.
@@ -440,14 +440,14 @@ namespace RatownikDanych.Core
             int usaCount = BitConverter.ToUInt16(r, p + 6);
             // Fewer than two entries leaves no sector to restore, and an array reaching past the
             // record cannot be trusted.
-            if (usaCount < 2 || usaOff + usaCount * 2 > rec) return false;
+            if (usaCount < 2 || usaOff + usaCount * 2 > recSize) return false;
             ushort seq = BitConverter.ToUInt16(r, p + usaOff);
             for (int i = 1; i < usaCount; i++)
             {
                 // The last two bytes of each 512-byte stride must hold the check value, whatever
                 // the sector size: with 1024-byte records these sit at p + 510 and p + 1022.
                 int at = p + i * 512 - 2;
-                if (at + 2 > p + rec) break;
+                if (at + 2 > p + recSize) break;
                 if (BitConverter.ToUInt16(r, at) != seq) return false; // uszkodzony rekord
                 // Restores the original bytes saved in the array; the buffer is changed in place,
                 // so a record must not be fixed twice.
@@ -475,7 +475,7 @@ namespace RatownikDanych.Core
             realSize = -1;
             startVcn = 0;
             int attrOff = p + BitConverter.ToUInt16(r, p + 20);
-            int end = p + (int)rec;
+            int end = p + (int)recSize;
             while (attrOff + 16 <= end)
             {
                 uint type = BitConverter.ToUInt32(r, attrOff);

@@ -125,8 +125,8 @@ namespace RatownikDanych.Core
         {
             byte[] b = ReadAt(s, start, 512);
             if (b == null) return null;
-            string oemex = System.Text.Encoding.ASCII.GetString(b, 3, 8);
-            if (oemex == "EXFAT   ")
+            string oem = System.Text.Encoding.ASCII.GetString(b, 3, 8);
+            if (oem == "EXFAT   ")
             {
                 var v = new VolumeInfo { Start = start, Fs = FsKind.ExFat };
                 // exFAT stores sector and cluster sizes as powers of two: 9 and 3 give 512-byte
@@ -143,7 +143,7 @@ namespace RatownikDanych.Core
                 v.RootCluster = BitConverter.ToUInt32(b, 96);
                 return v;
             }
-            if (oemex == "NTFS    ")
+            if (oem == "NTFS    ")
             {
                 var v = new VolumeInfo { Start = start, Fs = FsKind.Ntfs };
                 v.BytesPerSector = BitConverter.ToUInt16(b, 11);
