@@ -289,7 +289,7 @@ namespace RatownikDanych
                 statusTitle.Foreground = Ink;
                 statusText.Text = L.F("Klucz {0} nie był sprawdzany od ponad {1} dni. Połącz się z internetem i kliknij „Sprawdź teraz”.",
                     "Key {0} has not been checked for more than {1} days. Connect to the internet and click “Check now”.",
-                    License.MaskedKey, 30);
+                    License.MaskedKey, License.GraceDays);
             }
             else
             {
@@ -297,7 +297,7 @@ namespace RatownikDanych
                 statusTitle.Foreground = Ink;
                 statusText.Text = L.F("Skanowanie i podgląd bez ograniczeń, odzyskanie do {0} plików (zostało: {1}). Licencja odblokowuje odzyskiwanie bez limitu.",
                     "Unlimited scanning and previews, recovery of up to {0} files ({1} left). A license unlocks unlimited recovery.",
-                    5, License.FreeLeft);
+                    License.FreeFiles, License.FreeLeft);
                 // The invalid-key note is prepended rather than replacing the text, so the
                 // free-version limit line still follows it.
                 if (License.Status == "invalid" && License.Key.Length > 0)

@@ -161,7 +161,7 @@ namespace RatownikDanych
                 return;
             }
             btnLicense.Content = L.S("Wersja darmowa · Aktywuj", "Free version · Activate");
-            btnLicense.ToolTip = L.F("Wersja darmowa odzyskuje do {0} plików. Kliknij, aby wpisać klucz licencyjny.", "The free version recovers up to {0} files. Click to enter a license key.", new object[] { 5 });
+            btnLicense.ToolTip = L.F("Wersja darmowa odzyskuje do {0} plików. Kliknij, aby wpisać klucz licencyjny.", "The free version recovers up to {0} files. Click to enter a license key.", License.FreeFiles);
         }
 
         void CheckLicenseInBackground()
@@ -425,7 +425,7 @@ namespace RatownikDanych
                 return;
             }
             var dlg = new SaveFileDialog();
-            dlg.Title = L.F("Gdzie zapisać obraz nośnika (potrzeba {0} wolnego miejsca)", "Where to save the drive image ({0} of free space needed)", new object[] { Format.Size(d.Size) });
+            dlg.Title = L.F("Gdzie zapisać obraz nośnika (potrzeba {0} wolnego miejsca)", "Where to save the drive image ({0} of free space needed)", Format.Size(d.Size));
             dlg.Filter = L.S("Obraz nośnika", "Drive image") + " (*.img)|*.img";
             dlg.FileName = L.S("obraz_", "image_") + DateTime.Now.ToString("yyyy-MM-dd_HH-mm") + ".img";
             if (dlg.ShowDialog(Window) != true) return;
@@ -442,7 +442,7 @@ namespace RatownikDanych
                 // zapas 100 MB
                 if (drive.AvailableFreeSpace < d.Size + 104857600L)
                 {
-                    MessageBox.Show(L.F("Za mało miejsca na dysku docelowym. Potrzeba {0}, wolne: {1}.", "Not enough space on the target disk. Needed: {0}, free: {1}.", new object[] { Format.Size(d.Size), Format.Size(drive.AvailableFreeSpace) }), "Lifeboat", MessageBoxButton.OK, MessageBoxImage.Exclamation);
+                    MessageBox.Show(L.F("Za mało miejsca na dysku docelowym. Potrzeba {0}, wolne: {1}.", "Not enough space on the target disk. Needed: {0}, free: {1}.", Format.Size(d.Size), Format.Size(drive.AvailableFreeSpace)), "Lifeboat", MessageBoxButton.OK, MessageBoxImage.Exclamation);
                     return;
                 }
             }
@@ -452,7 +452,7 @@ namespace RatownikDanych
             bool cancelled = false;
             ShowPanel(2);
             scanTitle.Text = L.S("Tworzenie obrazu nośnika...", "Creating drive image...");
-            scanSub.Text = L.F("Cały nośnik jest kopiowany sektor po sektorze do pliku {0}. Potem skanowanie odbędzie się na obrazie, bez dalszego obciążania nośnika.", "The whole drive is copied sector by sector to {0}. The scan will then run on the image without further stress on the drive.", new object[] { dest });
+            scanSub.Text = L.F("Cały nośnik jest kopiowany sektor po sektorze do pliku {0}. Potem skanowanie odbędzie się na obrazie, bez dalszego obciążania nośnika.", "The whole drive is copied sector by sector to {0}. The scan will then run on the image without further stress on the drive.", dest);
             scanEntries.Text = "-";
             scanSigs.Text = "-";
             scanPhase.Text = "";
@@ -581,7 +581,7 @@ namespace RatownikDanych
             previewText.Text = "";
             ShowPanel(2);
             scanTitle.Text = L.S("Skanowanie: ", "Scanning: ") + source.Title;
-            scanSub.Text = L.F("Trwa odczyt całego nośnika ({0}). Możesz przerwać w dowolnym momencie – pliki znalezione do tej pory zostaną pokazane.", "Reading the whole drive ({0}). You can stop at any time – files found so far will be shown.", new object[] { Format.Size(source.Size) });
+            scanSub.Text = L.F("Trwa odczyt całego nośnika ({0}). Możesz przerwać w dowolnym momencie – pliki znalezione do tej pory zostaną pokazane.", "Reading the whole drive ({0}). You can stop at any time – files found so far will be shown.", Format.Size(source.Size));
             scanBar.Value = 0;
             scanPct.Text = "0%";
             scanSpeed.Text = "-";
@@ -701,10 +701,7 @@ namespace RatownikDanych
             // Grid column headers are not reached by the tree walk, so they are translated one by
             // one here.
             foreach (DataGridColumn col in grid.Columns)
-            {
-                DataGridColumn c = col;
-                Apply(c, c.Header as string, v => { c.Header = v; });
-            }
+                Apply(col, col.Header as string, v => { col.Header = v; });
             Window.Title = "Lifeboat";
             // The button shows the code of the language it switches to.
             btnLang.Content = L.En ? "PL" : "EN";
@@ -952,9 +949,9 @@ namespace RatownikDanych
             // count comes from the filtered view.
             List<FoundItem> sel = items.Where(i => i.IsChecked).ToList();
             string text = L.F("Zaznaczono: {0} plików ({1})   |   widocznych: {2}", "Selected: {0} files ({1})   |   visible: {2}",
-                new object[] { sel.Count, Format.Size(sel.Sum(i => i.Size)), view.Cast<object>().Count() });
+                sel.Count, Format.Size(sel.Sum(i => i.Size)), view.Cast<object>().Count());
             // In free mode, the summary also shows the files still allowed out of the limit of 5.
-            selSummary.Text = text + (License.IsLicensed ? "" : L.F("   |   wersja darmowa: zostało {0} z {1} plików", "   |   free version: {0} of {1} files left", new object[] { License.FreeLeft, 5 }));
+            selSummary.Text = text + (License.IsLicensed ? "" : L.F("   |   wersja darmowa: zostało {0} z {1} plików", "   |   free version: {0} of {1} files left", License.FreeLeft, License.FreeFiles));
         }
 
         void ShowPreview(FoundItem it)
@@ -1023,10 +1020,9 @@ namespace RatownikDanych
                             ImageSource img = Thumbs.FromBytes(Thumbs.PreviewBytes(s, it), 240);
                             if (img != null)
                             {
-                                FoundItem target = it;
                                 // Thumb is a bound property, so it is set on the UI thread at
                                 // Background priority.
-                                Window.Dispatcher.BeginInvoke(DispatcherPriority.Background, new Action(() => { target.Thumb = img; }));
+                                Window.Dispatcher.BeginInvoke(DispatcherPriority.Background, new Action(() => { it.Thumb = img; }));
                             }
                         }
                     }
@@ -1065,7 +1061,7 @@ namespace RatownikDanych
             if (!License.IsLicensed && sel.Count > License.FreeLeft)
             {
                 int left = License.FreeLeft;
-                new LicenseUi(Window, L.F("Wersja darmowa odzyskuje do {0} plików (zostało: {1}), a zaznaczono {2}. Wpisz klucz licencyjny, aby odzyskać wszystkie.", "The free version recovers up to {0} files ({1} left) and you selected {2}. Enter a license key to recover all of them.", new object[] { 5, left, sel.Count })).Window.ShowDialog();
+                new LicenseUi(Window, L.F("Wersja darmowa odzyskuje do {0} plików (zostało: {1}), a zaznaczono {2}. Wpisz klucz licencyjny, aby odzyskać wszystkie.", "The free version recovers up to {0} files ({1} left) and you selected {2}. Enter a license key to recover all of them.", License.FreeFiles, left, sel.Count)).Window.ShowDialog();
                 UpdateLicenseButton();
                 UpdateSummary();
                 if (!License.IsLicensed)
@@ -1074,7 +1070,7 @@ namespace RatownikDanych
                     // Still unlicensed after the dialog: with 3 left and 10 selected, the user is
                     // offered the first 3. With 0 left, it returns without a message.
                     if (n <= 0) return;
-                    if (MessageBox.Show(L.F("Odzyskać teraz tylko pierwsze {0} z {1} zaznaczonych plików?", "Recover only the first {0} of the {1} selected files now?", new object[] { n, sel.Count }), "Lifeboat", MessageBoxButton.YesNo, MessageBoxImage.Question) != MessageBoxResult.Yes)
+                    if (MessageBox.Show(L.F("Odzyskać teraz tylko pierwsze {0} z {1} zaznaczonych plików?", "Recover only the first {0} of the {1} selected files now?", n, sel.Count), "Lifeboat", MessageBoxButton.YesNo, MessageBoxImage.Question) != MessageBoxResult.Yes)
                         return;
                     sel = sel.Take(n).ToList();
                 }
@@ -1112,7 +1108,7 @@ namespace RatownikDanych
                 long need = sel.Sum(i => i.Size);
                 if (drive.AvailableFreeSpace < need)
                 {
-                    MessageBox.Show(L.F("Za mało miejsca: potrzeba {0}, wolne {1}.", "Not enough space: {0} needed, {1} free.", new object[] { Format.Size(need), Format.Size(drive.AvailableFreeSpace) }), "Lifeboat", MessageBoxButton.OK, MessageBoxImage.Exclamation);
+                    MessageBox.Show(L.F("Za mało miejsca: potrzeba {0}, wolne {1}.", "Not enough space: {0} needed, {1} free.", Format.Size(need), Format.Size(drive.AvailableFreeSpace)), "Lifeboat", MessageBoxButton.OK, MessageBoxImage.Exclamation);
                     return;
                 }
             }
@@ -1144,7 +1140,7 @@ namespace RatownikDanych
                     Window.Dispatcher.BeginInvoke(new Action(() =>
                     {
                         recBar.Value = 1000d * i / n;
-                        recText.Text = L.F("Plik {0} z {1}: {2}", "File {0} of {1}: {2}", new object[] { i, n, name });
+                        recText.Text = L.F("Plik {0} z {1}: {2}", "File {0} of {1}: {2}", i, n, name);
                     }));
                 }, (it, path) =>
                 {
@@ -1162,7 +1158,7 @@ namespace RatownikDanych
                     // item has one.
                     report.AppendLine(it.Name + "  ->  " + path + "   [" + it.StatusText + ", " + Format.Size(it.Size) + (it.Date.HasValue ? ", " + it.DateText : "") + "]");
                 });
-                report.AppendLine().AppendLine(L.F("Odzyskano: {0}, błędów: {1}, czas: {2}", "Recovered: {0}, errors: {1}, time: {2}", new object[] { ok, bad, sw.Elapsed.ToString("hh\\:mm\\:ss") }));
+                report.AppendLine().AppendLine(L.F("Odzyskano: {0}, błędów: {1}, czas: {2}", "Recovered: {0}, errors: {1}, time: {2}", ok, bad, sw.Elapsed.ToString("hh\\:mm\\:ss")));
                 if (freeRun)
                 {
                     // Only successful files count against the free allowance, so failed copies do
@@ -1188,12 +1184,12 @@ namespace RatownikDanych
                     // Refreshes the summary, because a free run has just lowered the remaining
                     // allowance.
                     UpdateSummary();
-                    recText.Text = L.F("Gotowe: odzyskano {0} plików", "Done: {0} files recovered", new object[] { ok })
+                    recText.Text = L.F("Gotowe: odzyskano {0} plików", "Done: {0} files recovered", ok)
                         + (bad > 0 ? L.S(", błędów: ", ", errors: ") + bad : "")
                         + L.S(". Raport: ", ". Report: ") + Path.GetFileName(rp);
-                    Log(L.F("Odzyskano {0} plików do {1}", "Recovered {0} files to {1}", new object[] { ok, dest }));
-                    string msg = L.F("Odzyskano {0} plików do folderu:\n{1}", "Recovered {0} files to:\n{1}", new object[] { ok, dest });
-                    if (MessageBox.Show(msg + (bad > 0 ? L.F("\n\nBłędy: {0} (szczegóły w raporcie)", "\n\nErrors: {0} (details in the report)", new object[] { bad }) : "") + L.S("\n\nOtworzyć folder?", "\n\nOpen the folder?"), "Lifeboat", MessageBoxButton.YesNo, MessageBoxImage.Asterisk) == MessageBoxResult.Yes)
+                    Log(L.F("Odzyskano {0} plików do {1}", "Recovered {0} files to {1}", ok, dest));
+                    string msg = L.F("Odzyskano {0} plików do folderu:\n{1}", "Recovered {0} files to:\n{1}", ok, dest);
+                    if (MessageBox.Show(msg + (bad > 0 ? L.F("\n\nBłędy: {0} (szczegóły w raporcie)", "\n\nErrors: {0} (details in the report)", bad) : "") + L.S("\n\nOtworzyć folder?", "\n\nOpen the folder?"), "Lifeboat", MessageBoxButton.YesNo, MessageBoxImage.Asterisk) == MessageBoxResult.Yes)
                     {
                         // The folder path is quoted for explorer.exe, so paths with spaces open
                         // correctly.

@@ -133,14 +133,14 @@ namespace RatownikDanych.Core {
         public bool ThumbTried { get { return thumbTried; } set { thumbTried = value; } }
 
         // kolory pigułek stanu - wyróżnik odzyskiwalności
-        static readonly System.Windows.Media.Brush OkBg = Frozen("#DDF3E8"), OkFg = Frozen("#17663E");
-        static readonly System.Windows.Media.Brush PartBg = Frozen("#FFF1D6"), PartFg = Frozen("#8A5A00");
-        static readonly System.Windows.Media.Brush BadBg = Frozen("#FDE2E1"), BadFg = Frozen("#9B1C1C");
+        static readonly Brush OkBg = Frozen("#DDF3E8"), OkFg = Frozen("#17663E");
+        static readonly Brush PartBg = Frozen("#FFF1D6"), PartFg = Frozen("#8A5A00");
+        static readonly Brush BadBg = Frozen("#FDE2E1"), BadFg = Frozen("#9B1C1C");
         /// <summary>
         /// Parses a #RRGGBB string into a brush and freezes it, so the static instances can be
         /// shared by every item and used from any thread.
         /// </summary>
-        static System.Windows.Media.Brush Frozen(string c) { var b = (SolidColorBrush)new System.Windows.Media.BrushConverter().ConvertFromString(c); b.Freeze(); return b; }
+        static Brush Frozen(string c) { var b = (SolidColorBrush)new BrushConverter().ConvertFromString(c); b.Freeze(); return b; }
 
         // --- pokazywane w siatce ---
         public string DisplayName { get { return Name; } }

@@ -337,7 +337,7 @@ namespace RatownikDanych.Core {
                 items.Add(fi);
                 bySigOffset[off] = fi;
                 // Every 200 entries; Done equals Total because reading is over.
-                if (++done % 200 == 0) { var pp = new ScanProgress{Done=SourceLength,Total=SourceLength,Entries=entries.Count,Signatures=hits.Count}; pp.Phase = L.S("Analiza wpisów ", "Analysing entries ") + done + "/" + entries.Count; Report(pp); }
+                if (++done % 200 == 0) Report(new ScanProgress{Done=SourceLength,Total=SourceLength,Entries=entries.Count,Signatures=hits.Count,Phase=L.S("Analiza wpisów ", "Analysing entries ") + done + "/" + entries.Count});
             }
 
             // 2) wpisy NTFS
@@ -418,7 +418,7 @@ namespace RatownikDanych.Core {
                 if (h.Kind == "RAW" || h.Kind == "JPEG" || h.Kind == "PNG" || h.Kind == "VIDEO" || h.Kind == "ZIP" || h.Kind == "PDF") {
                     // A second measure with no limit shows whether the file ran past the next
                     // start. Size stays the limited length, and DeclaredSize takes the full one.
-                    long m2 = Carver.Measure(s, h.Offset, h.Kind, h.Info, long.MaxValue, out var ext2, out var d2, out var c2);
+                    long m2 = Carver.Measure(s, h.Offset, h.Kind, h.Info, long.MaxValue, out _, out _, out _);
                     if (m2 > measured) {
                         fi.Status = ItemStatus.Partial;
                         fi.DeclaredSize = m2;
@@ -432,7 +432,7 @@ namespace RatownikDanych.Core {
 
                 items.Add(fi);
                 bySigOffset[h.Offset] = fi;
-                if (++done % 100 == 0) { var pp = new ScanProgress{Done=SourceLength,Total=SourceLength,Entries=entries.Count,Signatures=hits.Count}; pp.Phase = L.S("Analiza sygnatur ", "Analysing signatures ") + done + "/" + hits.Count; Report(pp); }
+                if (++done % 100 == 0) Report(new ScanProgress{Done=SourceLength,Total=SourceLength,Entries=entries.Count,Signatures=hits.Count,Phase=L.S("Analiza sygnatur ", "Analysing signatures ") + done + "/" + hits.Count});
             }
 
             items.Sort((a, b) => {

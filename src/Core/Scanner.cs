@@ -4,7 +4,6 @@
  * throughput and the phase text.
  */
 using System.Collections.Generic;
-using Microsoft.Win32.SafeHandles;
 
 namespace RatownikDanych.Core
 {
