@@ -554,9 +554,9 @@ namespace RatownikDanych.Core
                     byte[] ent = Volumes.ReadAt(fs, baseOff + ifd + 2, n * 12 + 4);
                     if (ent == null) continue;
                     List<long> offs = null, lens = null, jOff = null, jLen = null;
-                    for (int i2 = 0; i2 < n; i2++)
+                    for (int i = 0; i < n; i++)
                     {
-                        int e = i2 * 12;
+                        int e = i * 12;
                         uint tag = U16(ent, e), type = U16(ent, e + 2);
                         // Each entry holds a tag, a type, a count, and the value itself or an
                         // offset to it.
@@ -584,13 +584,13 @@ namespace RatownikDanych.Core
                             if (t != null)
                             {
                                 // NUL padding and spaces are trimmed.
-                                string s2 = Encoding.ASCII.GetString(t).TrimEnd('\0').Trim();
+                                string text = Encoding.ASCII.GetString(t).TrimEnd('\0').Trim();
                                 // Tag 306 fills Dto only while it is empty, and 36867 always
                                 // overwrites it, so DateTimeOriginal wins whatever the entry
                                 // order.
-                                if (tag == 271) r.Make = s2; else if (tag == 272) r.Model = s2;
-                                else if (tag == 36867) r.Dto = s2;
-                                else if (string.IsNullOrEmpty(r.Dto)) r.Dto = s2;
+                                if (tag == 271) r.Make = text; else if (tag == 272) r.Model = text;
+                                else if (tag == 36867) r.Dto = text;
+                                else if (string.IsNullOrEmpty(r.Dto)) r.Dto = text;
                             }
                         }
                         // SubIFD and EXIF IFD offsets join the queue, so the raw image IFDs and
@@ -606,15 +606,15 @@ namespace RatownikDanych.Core
                     }
                     // Pairs are matched by index, and lists of different lengths are ignored.
                     if (offs != null && lens != null && offs.Count == lens.Count)
-                        for (int i2 = 0; i2 < offs.Count; i2++)
+                        for (int i = 0; i < offs.Count; i++)
                         {
-                            long end = offs[i2] + lens[i2];
+                            long end = offs[i] + lens[i];
                             if (end > r.MaxExtent && end < limit) r.MaxExtent = end;
                         }
                     if (jOff != null && jLen != null && jOff.Count == jLen.Count)
-                        for (int i2 = 0; i2 < jOff.Count; i2++)
+                        for (int i = 0; i < jOff.Count; i++)
                         {
-                            long end = jOff[i2] + jLen[i2];
+                            long end = jOff[i] + jLen[i];
                             if (end > r.MaxExtent && end < limit) r.MaxExtent = end;
                         }
                     // The next-IFD pointer follows the last entry.
@@ -675,9 +675,9 @@ namespace RatownikDanych.Core
                     long jOff = 0, jLen = 0;
                     List<long> sOff = null, sLen = null;
                     uint comp = 0;
-                    for (int i2 = 0; i2 < n; i2++)
+                    for (int i = 0; i < n; i++)
                     {
-                        int e = i2 * 12;
+                        int e = i * 12;
                         uint tag = U16(ent, e), type = U16(ent, e + 2), cnt2 = U32(ent, e + 4), v = U32(ent, e + 8);
                         if (tag == 513) jOff = v;            // JPEGInterchangeFormat = offset
                         else if (tag == 514) jLen = v;       // JPEGInterchangeFormatLength = bytes
